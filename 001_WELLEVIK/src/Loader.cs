@@ -97,27 +97,7 @@ namespace WELLEVIK
 
         public static byte[] ICCProfile(ColorContext profile)
         {
-            int length = 3;
-            byte[] bytes = new byte[4];
-            try
-            {
-                BitmapSource temp = BitmapSource.Create(1, 1, 96, 96, PixelFormats.Rgb24, null, bytes, length);
-                List<ColorContext> colors = new List<ColorContext>() { profile };
-                BitmapFrame frame = BitmapFrame.Create(temp, null, null, new ReadOnlyCollection<ColorContext>(colors));
-                TiffBitmapEncoder encoder = new TiffBitmapEncoder();
-                encoder.Compression = TiffCompressOption.None;
-                encoder.Frames.Add(frame);
-                using (MemoryStream memory = new MemoryStream())
-                {
-                    encoder.Save(memory);
-                    bytes = memory.ToArray();
-                }
-            }
-            catch
-            {
-                bytes = null;
-            }
-            return bytes;
+            return WELLEVIK.ICCProfile.ToArray(profile);
         }
         #endregion
 
@@ -361,10 +341,10 @@ namespace WELLEVIK
             switch (RAWColorSpace)
             {
                 case ColorSpace.AdobeRGB:
-                    colorSpace = "1";
+                    colorSpace = "2";
                     break;
                 case ColorSpace.SRGB:
-                    colorSpace = "2";
+                    colorSpace = "1";
                     break;
                 case ColorSpace.WideGamutRGB:
                     colorSpace = "4";
@@ -439,13 +419,18 @@ namespace WELLEVIK
         {
             try
             {
+                // A runtime without the WPF decoders can't even compile _GetExposureFromRawFile, so
+                // its own catch never runs: the first image then fails here, and the file is read as
+                // another image.
                 Thread thread1 = new Thread(() =>
                 {
-                    _GetExposureFromRawFile(false);
+                    try { _GetExposureFromRawFile(false); }
+                    catch { Status = OperationStatus.Fail; }
                 });
                 Thread thread2 = new Thread(() =>
                 {
-                    _GetExposureFromRawFile(true);
+                    try { _GetExposureFromRawFile(true); }
+                    catch { }
                 });
                 thread1.SetApartmentState(ApartmentState.STA);
                 thread2.SetApartmentState(ApartmentState.STA);

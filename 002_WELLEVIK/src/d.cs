@@ -16,7 +16,11 @@ namespace WELLEVIK
     public enum OperationStatus
     {
         OK = 0,
-        Error = 1
+        Error = 1,
+        Success = OK,
+        Successfully = OK,
+        Fail = Error,
+        Break = Error
     }
 
     /// <summary>
@@ -88,32 +92,34 @@ namespace WELLEVIK
     }
 
     [Serializable]
-    public enum SelectedImage { First = 0, Second = 1 }
+    public enum SelectedImage { First = 0, Second = 1, Default = First, Over = Second }
 
     /// <summary>
     /// The numeric values are part of the contract with native code and stored data, so existing
     /// members must not be renumbered.
     /// </summary>
     [Serializable]
-    public enum ImageType : int { JPEG = 0, TIFF8 = 1, TIFF16 = 2, BRIVAVIK = 3, BRIVAVIK_JPEG = 4, BRIVAVIK_TIFF8 = 5, BRIVAVIK_TIFF16 = 6, Undefined = 7, PNG = 8, TIFF = 9, RAW = 10, EXR = 11, HDR = 12, Other = 13 }
+    public enum ImageType : int { JPEG = 0, TIFF8 = 1, TIFF16 = 2, BRIVAVIK = 3, BRIVAVIK_JPEG = 4, BRIVAVIK_TIFF8 = 5, BRIVAVIK_TIFF16 = 6, Undefined = 7, PNG = 8, TIFF = 9, RAW = 10, EXR = 11, HDR = 12, Other = 13, Bitmap = 14, Jpeg = JPEG, Tiff8 = TIFF8, Tiff16 = TIFF16 }
 
     [Serializable]
     public enum ImageType2 : int { JPEG = 0, TIFF = 1, RAW = 2, HDR = 3, BRIVAVIK = 4 }
 
     [Serializable]
-    public enum RAWType : int { Single = 0, Multiple = 1, Undefined = 2 }
+    public enum RAWType : int { Single = 0, Multiple = 1, Undefined = 2, Zero = Single, One = Multiple, Two = Undefined }
 
     [Serializable]
     public enum Rotate : int { Laft = 1, Right = 2 }
 
     [Serializable]
-    public enum ColorSpace : int { sRGB = 0, AdobeRGB = 1, ProPhoto = 2 }
+    public enum ColorSpace : int { sRGB = 0, AdobeRGB = 1, ProPhoto = 2, SRGB = sRGB, WideGamutRGB = ProPhoto }
 
     /// <summary>
     /// The explicit values must stay fixed, because commands are identified by their number.
     /// </summary>
     [Serializable]
-    public enum LoaderCommand : int { Align = 0, Undefined = 1, Load = 2, Save = 3, Crop = 4, Resize = 5, Rotate = 6, CopyImage = 7, CopyImageF = 8, CopyImageUS = 9, CopyImageFUS = 10, CopyImageY = 11, CopyImageYF = 12, GetHDRImage = 13, GenerateHDR = 14, Exit = 15 }
+    public enum LoaderCommand : int { Align = 0, Undefined = 1, Load = 2, Save = 3, Crop = 4, Resize = 5, Rotate = 6, CopyImage = 7, CopyImageF = 8, CopyImageUS = 9, CopyImageFUS = 10, CopyImageY = 11, CopyImageYF = 12, GetHDRImage = 13, GenerateHDR = 14, Exit = 15, FreeMemory = 16, Ping = 17,
+        LoadImage = Load, ResizeImage = Resize, RotateImage = Rotate, CopyImageTo = CopyImage, CopyImageFrom = CopyImageF, CopyImageToUS = CopyImageUS,
+        CopyImageFromUS = CopyImageFUS, CopyImageYTo = CopyImageY, CopyImageYFrom = CopyImageYF, Quit = Exit }
 
     public interface IProgress
     {
@@ -146,6 +152,28 @@ namespace WELLEVIK
         public int Height;
         public float Average1;
         public float Average2;
+    }
+
+    public struct ColorRGB
+    {
+        public float R;
+        public float G;
+        public float B;
+
+        public ColorRGB(float r, float g, float b)
+        {
+            R = r;
+            G = g;
+            B = b;
+        }
+    }
+
+    /// <summary>
+    /// Named only by the NewImage16 and DeleteImage16 imports, which nothing calls; it has no
+    /// members of its own here.
+    /// </summary>
+    public struct Image16
+    {
     }
 
     public struct BufferRGB
