@@ -199,9 +199,10 @@ namespace WELLEVIK
         private static Language _Current = new Language();
         /// <summary>
         /// Bound controls read from this source, and the Current setter points it at the chosen
-        /// language. Until then it shows a separate English instance, not _Current.
+        /// language. Until then it shows a separate English instance, not _Current. The empty data
+        /// member binds the whole object, as null does on .NET; Mono's BindingSource takes only "".
         /// </summary>
-        public static System.Windows.Forms.BindingSource CurrentDataBind = new BindingSource(new Language(), null);
+        public static System.Windows.Forms.BindingSource CurrentDataBind = new BindingSource(new Language(), "");
         public static List<Language> Languages = new List<Language>();
 
         /// <summary>
