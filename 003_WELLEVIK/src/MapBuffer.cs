@@ -18,7 +18,11 @@ namespace WELLEVIK
     public unsafe MapBuffer(int width, int height)
     {
       FileName = Path.Combine(Path.GetTempPath(), "0" + Guid.NewGuid());
-      _File = MemoryMappedFile.CreateFromFile(FileName, FileMode.Create, null, 8 + (long)width * height * 12);
+      // The loader opens the file too, so it is shared for reading and writing.
+      var stream = new FileStream(FileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+      stream.SetLength(8 + (long)width * height * 12);
+      _File = MemoryMappedFile.CreateFromFile(stream, null, stream.Length, MemoryMappedFileAccess.ReadWrite,
+        null, HandleInheritability.None, false);
       _View = _File.CreateViewAccessor();
 
       byte* pointer = null;

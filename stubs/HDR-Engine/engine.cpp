@@ -356,14 +356,10 @@ EXPORT void LoaderCreateImage16(void* buffer1, int width1, int height1, void* bu
     }
 }
 
-// A .hdr or .exr image, three floats a pixel, shrunk by scale.
-static Exposure* NewExposure(const float* data, int width, int height, int channels, int scale)
+// Averages each scale x scale block of an image of channels floats a pixel into three floats.
+static void Shrink(const float* data, int width, int height, int channels, int scale, float* out)
 {
-    if (scale < 1) scale = 1;
     int w = width / scale, h = height / scale;
-    Exposure* e = (Exposure*)malloc(sizeof(Exposure) + sizeof(float) * 3 * (size_t)w * h);
-    e->Width = w;
-    e->Height = h;
     for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++)
             for (int c = 0; c < 3; c++)
@@ -372,8 +368,18 @@ static Exposure* NewExposure(const float* data, int width, int height, int chann
                 for (int j = 0; j < scale; j++)
                     for (int i = 0; i < scale; i++)
                         sum += data[((size_t)(y * scale + j) * width + x * scale + i) * channels + c];
-                e->Data[((size_t)y * w + x) * 3 + c] = sum / (scale * scale);
+                out[((size_t)y * w + x) * 3 + c] = sum / (scale * scale);
             }
+}
+
+// A .hdr or .exr image, three floats a pixel, shrunk by scale.
+static Exposure* NewExposure(const float* data, int width, int height, int channels, int scale)
+{
+    if (scale < 1) scale = 1;
+    Exposure* e = (Exposure*)malloc(sizeof(Exposure) + sizeof(float) * 3 * (size_t)(width / scale) * (height / scale));
+    e->Width = width / scale;
+    e->Height = height / scale;
+    Shrink(data, width, height, channels, scale, e->Data);
     return e;
 }
 
@@ -423,18 +429,8 @@ EXPORT void LoaderCreateImage32(void* buffer, UnsafeImage* image)
 static float* Shrink(const float* image, int width, int height, int scale)
 {
     if (!image) return 0;
-    int w = width / scale, h = height / scale;
-    float* out = (float*)malloc(sizeof(float) * 3 * (size_t)w * h + 1);
-    for (int y = 0; y < h; y++)
-        for (int x = 0; x < w; x++)
-            for (int c = 0; c < 3; c++)
-            {
-                float sum = 0;
-                for (int j = 0; j < scale; j++)
-                    for (int i = 0; i < scale; i++)
-                        sum += image[((size_t)(y * scale + j) * width + x * scale + i) * 3 + c];
-                out[((size_t)y * w + x) * 3 + c] = sum / (scale * scale);
-            }
+    float* out = (float*)malloc(sizeof(float) * 3 * (size_t)(width / scale) * (height / scale) + 1);
+    Shrink(image, width, height, 3, scale, out);
     return out;
 }
 
@@ -730,7 +726,7 @@ EXPORT void Step1(StructHDR** str, void* input)
         merge->Reference.resize(count);
         for (size_t i = 0; i < count; i++) merge->Reference[i] = Luma(pixels[i * 3], pixels[i * 3 + 1], pixels[i * 3 + 2]);
     }
-    else if (pixels)
+    else if (pixels && !merge->Reference.empty())
     {
         double sr = 0, sp = 0;
         for (size_t i = 0; i < count; i++)
@@ -780,6 +776,8 @@ EXPORT void Step3(StructHDR** str)
         logSum += log(1e-6 + Luma(merge->Sum[i * 3], merge->Sum[i * 3 + 1], merge->Sum[i * 3 + 2]));
     }
     float key = count ? (float)exp(logSum / count) : 1;
+    // The counter ends where HDRManager's tone mapping progress does.
+    long total = (long)((s->Width + s->Height) * (8.95f + 0.3f * s->Height / std::max(1, s->Width)));
     for (int y = 0; y < s->Height && !Status.Abort; y++)
     {
         for (int x = 0; x < s->Width; x++)
@@ -794,7 +792,7 @@ EXPORT void Step3(StructHDR** str)
             SetColor(p, rgb);
             p.OY = (uint16_t)Clamp(l / (1 + l) * 65535.0f, 0, 65535);
         }
-        Status.Counter += s->Width;
+        Status.Counter = (int)(total * (y + 1) / s->Height);
     }
     delete merge;
     s->Engine = 0;
