@@ -6,6 +6,7 @@ using Xunit;
 
 namespace BRIVAVIK.Tests
 {
+    [Collection("Parameters.Current")]
     public class HdrViewTests
     {
         const int Width = 8, Height = 4;

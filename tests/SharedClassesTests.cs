@@ -12,6 +12,7 @@ namespace BRIVAVIK.Tests
     /// parent program use them. A fresh load runs in an application domain of its own, where the
     /// classes' static state starts anew.
     /// </summary>
+    [Collection("Parameters.Current")]
     public class SharedClassesTests
     {
         static T InFreshDomain<T>(CrossAppDomainDelegate callback)
@@ -67,6 +68,28 @@ namespace BRIVAVIK.Tests
                 Assert.True(File.Exists(file));
                 Assert.Equal("Mine 12 10 20", InFreshDomain<string>(ReadPreset));
             });
+        }
+
+        [Fact]
+        public void PresetsAreSetResetAndCarriedAsBytes()
+        {
+            Parameters.SetValues(Parameters.Night, Parameters.Soft);
+            Assert.Equal("Night", Parameters.Current.Name);
+            Assert.True(Parameters.History);
+            Parameters.Reset();
+            Assert.Equal("Soft", Parameters.Current.Name);
+            Assert.Equal(Parameters.Soft.HighlightDetails, Parameters.Current.HighlightDetails);
+            Assert.False(Parameters.History);
+
+            Parameters preset = Parameters.Dramatic;
+            preset.Gamma = 1.234f;
+            preset.HuePoints = new List<PointLCH> { new PointLCH(5, -20f, 30) };
+            Parameters copy = Parameters.FromArray(preset.ToArray());
+            Assert.Equal("Dramatic", copy.Name);
+            Assert.Equal(1.23f, copy.Gamma);
+            Assert.Equal(preset.HuePoints, copy.HuePoints);
+            Assert.Equal(preset.HighlightDetails, Parameters.Deserialize(preset.Serialize()).HighlightDetails);
+            Assert.Null(Parameters.FromArray(new byte[] { 1, 2, 3 }));
         }
 
         static void SetLanguage()
