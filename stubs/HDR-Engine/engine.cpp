@@ -11,8 +11,8 @@
 // - A map buffer file (MapBuffer, LoaderCopyImage*): two ints (width, height), then the pixels:
 //   three floats a pixel (CopyImage), three 16-bit values (US) or one float of luminance (Y).
 // - PointHDR: Y is the 16-bit luma of the tone-mapped image, U and V its chroma centred on 128 as
-//   PointHDR.GetR/GetG/GetB read them, OY its luma as merged; R, G, B are the pixel after the
-//   last UpdateParameters (16-bit), A is unused.
+//   PointHDR.GetR/GetG/GetB read them, OY its luma as merged, M its local detail (centred on
+//   32768); R, G, B are the pixel after the last UpdateParameters (16-bit), A is unused.
 // - The shared HDR file: two ints (width, height), then the PointHDR pixels.
 // - .brivavik blocks: two PointHDR fields a pixel; GetBRIVAVIKData numbers its blocks 2 to 7 and
 //   SetBRIVAVIKData 1 to 6, as HDRManager's CompressionJob and DecompressionWorker call them.
@@ -34,7 +34,7 @@
 
 #define EXPORT extern "C" __attribute__((visibility("default")))
 
-enum { StandInVersion = 1, Grid = 33, GammaTableSize = 4096 };
+enum { StandInVersion = 1, Grid = 33, GammaTableSize = 4096, DetailRadius = 8 };
 
 #pragma pack(push, 4)
 struct UnsafeImage { float* Image1; float* Image2; int BitsCount; int Width; int Height; float Average1; float Average2; };
@@ -66,12 +66,18 @@ struct StructHDR
 struct BufferC { uint8_t** Data; int Width, Height, Stride; };
 struct NativeAligner { int Width, Height, Left, Right, Top, Bottom; BufferC *_Image1, *_Image2; float Average1, Average2; int _Cores; };
 
-// The merge in progress: the first image's luminance, each image's exposure scale against it,
-// and the weighted sums of radiance.
+// How 8- and 16-bit values were encoded: a power curve, with a straight toe of slope Toe below
+// Knee where Toe is not zero (dcraw's -g); Offset joins the two.
+struct Curve { float Power, Toe, Knee, Offset; };
+
+// The merge in progress: the curve of its inputs (Encoded is 0 for linear ones), the luminance of
+// the exposure before (-1 where it isn't well exposed), each exposure's scale, and the weighted
+// sums of radiance.
 struct Merge
 {
-    int Single, Step1Count, Step2Count;
-    std::vector<float> Reference, Scales, Sum, Weight;
+    int Single, Encoded, Step2Count;
+    Curve Input;
+    std::vector<float> Previous, Scales, Sum, Weight;
 };
 
 struct Aligner { NativeAligner Public; std::vector<float> Reference; };
@@ -408,21 +414,25 @@ EXPORT void* GetExposureFromExrFile(const char* fileName, int scale)
     return e;
 }
 
-// Takes the buffer that GetExposureFrom*File returned, and frees it.
+// Takes the buffer that GetExposureFrom*File returned, and frees it. Without one (a file that
+// could not be read) there is no image to go on with: loader.exe ends, and the program that
+// started it takes that for a file it can't read.
 EXPORT void LoaderCreateImage32(void* buffer, UnsafeImage* image)
 {
-    FreeImages(image);
     Exposure* e = (Exposure*)buffer;
-    image->Width = e ? e->Width : 0;
-    image->Height = e ? e->Height : 0;
-    image->BitsCount = 32;
-    if (e)
+    if (!e)
     {
-        size_t length = sizeof(float) * 3 * (size_t)e->Width * e->Height;
-        image->Image1 = (float*)malloc(length + 1);
-        memcpy(image->Image1, e->Data, length);
-        free(e);
+        fprintf(stderr, "HDR-Engine: the image could not be read\n");
+        _exit(1);
     }
+    FreeImages(image);
+    image->Width = e->Width;
+    image->Height = e->Height;
+    image->BitsCount = 32;
+    size_t length = sizeof(float) * 3 * (size_t)e->Width * e->Height;
+    image->Image1 = (float*)malloc(length + 1);
+    memcpy(image->Image1, e->Data, length);
+    free(e);
     UpdateAverages(image);
 }
 
@@ -539,7 +549,8 @@ EXPORT void LoaderCopyImageYFrom(UnsafeImage* image, int selectedImage, const ui
 // The shift (dx, dy) that puts moving onto reference, moving(x + dx, y + dy) = reference(x, y),
 // found on median threshold bitmaps, which keep their shape across exposures: from the smallest
 // level of a pyramid of halved images up, each level doubles the shift and tries its neighbours.
-static void FindShift(const float* reference, const float* moving, int width, int height, int* dx, int* dy)
+// Only the first steps levels advance the counter.
+static void FindShift(const float* reference, const float* moving, int width, int height, int* dx, int* dy, int steps)
 {
     std::vector<std::vector<float> > a(1, std::vector<float>(reference, reference + (size_t)width * height));
     std::vector<std::vector<float> > b(1, std::vector<float>(moving, moving + (size_t)width * height));
@@ -612,7 +623,7 @@ static void FindShift(const float* reference, const float* moving, int width, in
             }
         sx = bestX;
         sy = bestY;
-        Status.Counter++;
+        if (steps-- > 0) Status.Counter++;
         if (Status.Abort) break;
     }
     *dx = sx;
@@ -625,8 +636,10 @@ EXPORT void Align(void* buffer1, void* buffer2, Coordinates* coordinates, int co
     int* h1 = (int*)buffer1;
     int* h2 = (int*)buffer2;
     int width = h1[0], height = h1[1], dx = 0, dy = 0;
+    // HDRManager announces (log2(shorter side) - 5) + 4 steps an image: a pyramid level each, and four.
+    int levels = (int)(log((double)(0.1f + std::min(width, height))) / log(2.0)) - 5, start = Status.Counter;
     if (h2[0] == width && h2[1] == height)
-        FindShift((float*)(h1 + 2), (float*)(h2 + 2), width, height, &dx, &dy);
+        FindShift((float*)(h1 + 2), (float*)(h2 + 2), width, height, &dx, &dy, levels);
     coordinates->X1 = -dx;              coordinates->Y1 = -dy;
     coordinates->X2 = width - 1 - dx;   coordinates->Y2 = -dy;
     coordinates->X3 = width - 1 - dx;   coordinates->Y3 = height - 1 - dy;
@@ -635,13 +648,14 @@ EXPORT void Align(void* buffer1, void* buffer2, Coordinates* coordinates, int co
     coordinates->Right = std::min(width - 1, width - 1 - dx);
     coordinates->Top = std::max(0, -dy);
     coordinates->Bottom = std::min(height - 1, height - 1 - dy);
-    Status.Counter += 4;
+    Status.Counter = start + std::max(0, levels + 4);
 }
 
 static bool WellExposed(float v) { return v > 0.05f && v < 0.95f; }
 
 // 16-bit RGB images: where the second differs from the first by more than their exposure ratio
-// explains, it takes the first's pixel at its own exposure.
+// explains, it takes the first's pixel at its own exposure. Where the two share no well-exposed
+// pixel there is nothing to compare, and the second stays as it is.
 EXPORT void Deghosting(void* buffer1, void* buffer2, int cores)
 {
     int* h1 = (int*)buffer1;
@@ -656,7 +670,8 @@ EXPORT void Deghosting(void* buffer1, void* buffer2, int cores)
         float la = Luma(a[i * 3], a[i * 3 + 1], a[i * 3 + 2]) / 65535.0f, lb = Luma(b[i * 3], b[i * 3 + 1], b[i * 3 + 2]) / 65535.0f;
         if (WellExposed(la) && WellExposed(lb)) { sa += la; sb += lb; }
     }
-    float ratio = sa > 0 ? (float)(sb / sa) : 1;
+    if (sa <= 0) return;
+    float ratio = (float)(sb / sa);
     for (size_t i = 0; i < count; i++)
     {
         float la = Luma(a[i * 3], a[i * 3 + 1], a[i * 3 + 2]) / 65535.0f, lb = Luma(b[i * 3], b[i * 3 + 1], b[i * 3 + 2]) / 65535.0f;
@@ -670,6 +685,33 @@ EXPORT void Deghosting(void* buffer1, void* buffer2, int cores)
 
 // ---------------------------------------------------------------------------------------------
 // Merging and tone mapping
+
+// The curve of power 1/gamma whose straight toe, of slope toe, meets it tangentially: the knee x
+// solves 1 + toe x (gamma - 1) = toe gamma x^(1 - 1/gamma), found by halving.
+static Curve NewCurve(float gamma, float toe)
+{
+    Curve c = { 1 / gamma, toe, 0, 0 };
+    if (toe <= 0) return c;
+    double lo = 0, hi = 1;
+    for (int i = 0; i < 60; i++)
+    {
+        double x = (lo + hi) / 2;
+        if (1 + toe * x * (gamma - 1) > toe * gamma * pow(x, 1 - 1 / gamma)) lo = x;
+        else hi = x;
+    }
+    c.Knee = (float)lo;
+    c.Offset = (float)(toe * lo * (gamma - 1));
+    return c;
+}
+
+// The linear light of an input value.
+static inline float Linear(const Merge* merge, float v)
+{
+    if (!merge->Encoded) return v;
+    const Curve& c = merge->Input;
+    if (v < c.Toe * c.Knee) return v / c.Toe;
+    return powf((Clamp(v, 0, 1) + c.Offset) / (1 + c.Offset), 1 / c.Power);
+}
 
 static StructHDR* NewStruct(int width, int height, int cores)
 {
@@ -701,7 +743,10 @@ EXPORT void NewHDR(int width, int height, int left, int right, int top, int bott
     s->Buffer = NewBuffer(width, height);
     Merge* merge = new Merge();
     merge->Single = single;
-    merge->Step1Count = merge->Step2Count = 0;
+    merge->Step2Count = 0;
+    // 8- and 16-bit images carry the 1/2.2 gamma that Step3 gives, raw images dcraw's -g 3 12.
+    merge->Encoded = hdr || raw;
+    merge->Input = NewCurve(raw ? 3 : 2.2f, raw ? 12 : 0);
     merge->Sum.assign((size_t)width * height * 3, 0);
     merge->Weight.assign((size_t)width * height, 0);
     s->Engine = merge;
@@ -714,30 +759,29 @@ static const float* Input(StructHDR* s, void* input)
     return header[0] == s->Width && header[1] == s->Height ? (const float*)(header + 2) : 0;
 }
 
-// First pass: each exposure's scale against the first one, from the pixels both show well.
+// First pass: each exposure's scale, chained from the exposure before it: the ratio of the two
+// over the pixels that both show well, times the scale of the one before.
 EXPORT void Step1(StructHDR** str, void* input)
 {
     Merge* merge = (Merge*)(*str)->Engine;
     const float* pixels = Input(*str, input);
     size_t count = (size_t)(*str)->Width * (*str)->Height;
-    float scale = 1;
-    if (pixels && merge->Step1Count == 0)
+    float scale = merge->Scales.empty() ? 1 : merge->Scales.back();
+    if (pixels)
     {
-        merge->Reference.resize(count);
-        for (size_t i = 0; i < count; i++) merge->Reference[i] = Luma(pixels[i * 3], pixels[i * 3 + 1], pixels[i * 3 + 2]);
-    }
-    else if (pixels && !merge->Reference.empty())
-    {
+        std::vector<float> current(count);
         double sr = 0, sp = 0;
         for (size_t i = 0; i < count; i++)
         {
-            float l = Luma(pixels[i * 3], pixels[i * 3 + 1], pixels[i * 3 + 2]);
-            if (WellExposed(l) && WellExposed(merge->Reference[i])) { sr += merge->Reference[i]; sp += l; }
+            const float* p = pixels + i * 3;
+            float l = Luma(Linear(merge, p[0]), Linear(merge, p[1]), Linear(merge, p[2]));
+            current[i] = WellExposed(Luma(p[0], p[1], p[2])) ? l : -1;
+            if (current[i] >= 0 && !merge->Previous.empty() && merge->Previous[i] >= 0) { sr += merge->Previous[i]; sp += l; }
         }
-        if (sp > 0) scale = (float)(sr / sp);
+        if (sr > 0 && sp > 0) scale *= (float)(sr / sp);
+        merge->Previous.swap(current);
     }
     merge->Scales.push_back(scale);
-    merge->Step1Count++;
 }
 
 // Second pass: adds each exposure's radiance, weighted by how well its pixel is exposed.
@@ -754,13 +798,34 @@ EXPORT void Step2(StructHDR** str, void* input)
         const float* p = pixels + i * 3;
         float l = Clamp(Luma(p[0], p[1], p[2]), 0, 1);
         float w = merge->Single ? 1 : 1 - fabsf(2 * l - 1) + 1e-4f;
-        for (int c = 0; c < 3; c++) merge->Sum[i * 3 + c] += w * p[c] * scale;
+        for (int c = 0; c < 3; c++) merge->Sum[i * 3 + c] += w * Linear(merge, p[c]) * scale;
         merge->Weight[i] += w;
     }
 }
 
+// The local detail of each pixel, its Y against the mean Y of the square of DetailRadius round it,
+// into M: half the difference, centred on 32768.
+static void KeepDetail(BufferHDR* b)
+{
+    int w = b->Width, h = b->Height;
+    std::vector<double> sums((size_t)(w + 1) * (h + 1), 0);
+    for (int y = 0; y < h; y++)
+        for (int x = 0; x < w; x++)
+            sums[(size_t)(y + 1) * (w + 1) + x + 1] = b->Data[y][x].Y + sums[(size_t)y * (w + 1) + x + 1]
+                + sums[(size_t)(y + 1) * (w + 1) + x] - sums[(size_t)y * (w + 1) + x];
+    for (int y = 0; y < h; y++)
+        for (int x = 0; x < w; x++)
+        {
+            int x0 = std::max(0, x - DetailRadius), x1 = std::min(w, x + DetailRadius + 1);
+            int y0 = std::max(0, y - DetailRadius), y1 = std::min(h, y + DetailRadius + 1);
+            double mean = (sums[(size_t)y1 * (w + 1) + x1] - sums[(size_t)y0 * (w + 1) + x1] - sums[(size_t)y1 * (w + 1) + x0]
+                + sums[(size_t)y0 * (w + 1) + x0]) / ((x1 - x0) * (y1 - y0));
+            b->Data[y][x].M = (uint16_t)Clamp(32768 + (b->Data[y][x].Y - mean) / 2 + 0.5f, 0, 65535);
+        }
+}
+
 // Tone maps the merged radiance (a global photographic operator on its luminance, then gamma)
-// into the image's PointHDR fields.
+// into the image's PointHDR fields, and keeps its local detail in M.
 EXPORT void Step3(StructHDR** str)
 {
     StructHDR* s = *str;
@@ -794,6 +859,7 @@ EXPORT void Step3(StructHDR** str)
         }
         Status.Counter = (int)(total * (y + 1) / s->Height);
     }
+    KeepDetail(s->Buffer);
     delete merge;
     s->Engine = 0;
 }
@@ -924,9 +990,13 @@ EXPORT void UpdateParameters(BufferHDR** buffer, ImageParameters p, int cores)
                 if (p.Light)
                 {
                     float gain = powf(2, (p.Brightness + Table(p.BrightnessTable, hue)) / 100);
+                    // The local detail, amplified by Microdetails in the darks and LightsMicrodetails
+                    // in the lights.
+                    float l = Clamp(Luma(rgb[0], rgb[1], rgb[2]), 0, 1);
+                    float detail = (point.M - 32768.0f) * 2 / 65535 * (p.Microdetails + (p.LightsMicrodetails - p.Microdetails) * l) / 100;
                     for (int c = 0; c < 3; c++)
                     {
-                        float v = rgb[c] * gain;
+                        float v = (rgb[c] + detail) * gain;
                         v = (v - 0.5f) * (1 + p.Contrast / 100) + 0.5f;
                         v = (v - black) / (1 - black);
                         v = Clamp(v, 0, 1);
@@ -1083,6 +1153,23 @@ EXPORT void* CreateHDRFile(const uint16_t* fileName, int width, int height)
     return file;
 }
 
+// The parent program's side: maps the file that a -slave made, which closing leaves in place.
+EXPORT void* OpenHDRFile(const uint16_t* fileName, int width, int height)
+{
+    HDRFile* file = new HDRFile();
+    file->Path = TempPath(Utf8(fileName));
+    file->Size = 0;
+    file->Created = 0;
+    file->Map = MapFile(file->Path, &file->Size, false);
+    if (!file->Map || file->Size < 8 + sizeof(PointHDR) * (size_t)width * height)
+    {
+        if (file->Map) munmap(file->Map, file->Size);
+        delete file;
+        return 0;
+    }
+    return file;
+}
+
 EXPORT void CopyHDRFile(void* source, void* destination)
 {
     BufferHDR* buffer = (BufferHDR*)source;
@@ -1169,7 +1256,7 @@ EXPORT void Alignment(NativeAligner** aligner, uint8_t* bitmap, int stride, floa
         a->Reference = y;
         return;
     }
-    FindShift(&a->Reference[0], &y[0], w, h, &dx, &dy);
+    FindShift(&a->Reference[0], &y[0], w, h, &dx, &dy, 0);
     std::vector<uint8_t> copy(bitmap, bitmap + (size_t)stride * h);
     for (int j = 0; j < h; j++)
         for (int i = 0; i < w; i++)
