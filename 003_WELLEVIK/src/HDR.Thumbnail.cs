@@ -12,28 +12,36 @@ namespace WELLEVIK
 		public const int ThumbnailSize = 200;
 
 		/// <summary>
-		/// Makes ThumbnailBuffer, a small copy of the whole image, and ThumbnailBitmap, and renders
-		/// it with Parameters.Current.
+		/// Fills thumbnailBuffer with a small copy of the whole image, at most ThumbnailSize on its
+		/// longest side, and gives a bitmap of that size in place of old.
 		/// </summary>
-		private unsafe void CreateThumbnail()
+		internal static unsafe Bitmap NewThumbnail(StructHDR* structHDR, BufferHDR** thumbnailBuffer, Bitmap old)
 		{
-			int width = this._StructHDR->Width;
-			int height = this._StructHDR->Height;
+			int width = structHDR->Width;
+			int height = structHDR->Height;
 			float scale = Math.Min(1f, (float)ThumbnailSize / Math.Max(width, height));
 			int thumbnailWidth = Math.Max(1, (int)(width * scale));
 			int thumbnailHeight = Math.Max(1, (int)(height * scale));
 
+			HDREngine.DeleteBufferHDR(thumbnailBuffer);
+			HDREngine.NewBufferHDR(thumbnailBuffer, thumbnailWidth, thumbnailHeight);
+			HDREngine.CreateThumbnail(&structHDR->Buffer, width, height, thumbnailBuffer, thumbnailWidth, thumbnailHeight, Environment.ProcessorCount);
+			if (old != null)
+			{
+				old.Dispose();
+			}
+			return new Bitmap(thumbnailWidth, thumbnailHeight, PixelFormat.Format24bppRgb);
+		}
+
+		/// <summary>
+		/// Makes ThumbnailBuffer and ThumbnailBitmap, and renders it with Parameters.Current.
+		/// </summary>
+		private unsafe void CreateThumbnail()
+		{
 			fixed (BufferHDR** thumbnailBuffer = &this.ThumbnailBuffer)
 			{
-				HDREngine.DeleteBufferHDR(thumbnailBuffer);
-				HDREngine.NewBufferHDR(thumbnailBuffer, thumbnailWidth, thumbnailHeight);
-				HDREngine.CreateThumbnail(&this._StructHDR->Buffer, width, height, thumbnailBuffer, thumbnailWidth, thumbnailHeight, Environment.ProcessorCount);
+				this.ThumbnailBitmap = NewThumbnail(this._StructHDR, thumbnailBuffer, this.ThumbnailBitmap);
 			}
-			if (this.ThumbnailBitmap != null)
-			{
-				this.ThumbnailBitmap.Dispose();
-			}
-			this.ThumbnailBitmap = new Bitmap(thumbnailWidth, thumbnailHeight, PixelFormat.Format24bppRgb);
 			this.UpdateThumnail();
 		}
 	}

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using BRIVAVIK_FILE;
 using ICSharpCode.SharpZipLib.Zip;
@@ -63,8 +62,6 @@ namespace WELLEVIK
     /// </summary>
     public unsafe partial class HDRManager
     {
-        public const int ThumbnailSize = 200;
-
         private const string HeaderEntry = "header";
         private const string ParametersEntry = "parameters";
         private const string ProfileEntry = "profile";
@@ -73,23 +70,8 @@ namespace WELLEVIK
 
         private unsafe void CreateThumbnail()
         {
-            int width = _StructHDR->Width;
-            int height = _StructHDR->Height;
-            float scale = Math.Min(1f, (float)ThumbnailSize / Math.Max(width, height));
-            int thumbnailWidth = Math.Max(1, (int)(width * scale));
-            int thumbnailHeight = Math.Max(1, (int)(height * scale));
-
             fixed (BufferHDR** thumbnailBuffer = &ThumbnailBuffer)
-            {
-                HDREngine.DeleteBufferHDR(thumbnailBuffer);
-                HDREngine.NewBufferHDR(thumbnailBuffer, thumbnailWidth, thumbnailHeight);
-                HDREngine.CreateThumbnail(&_StructHDR->Buffer, width, height, thumbnailBuffer, thumbnailWidth, thumbnailHeight, Environment.ProcessorCount);
-            }
-
-            if (ThumbnailBitmap != null)
-                ThumbnailBitmap.Dispose();
-
-            ThumbnailBitmap = new Bitmap(thumbnailWidth, thumbnailHeight, PixelFormat.Format24bppRgb);
+                ThumbnailBitmap = HDR.NewThumbnail(_StructHDR, thumbnailBuffer, ThumbnailBitmap);
             UpdateThumnail();
         }
 

@@ -112,7 +112,7 @@ namespace WELLEVIK
 
     /// <summary>
     /// Darkest first. Alignment and deghosting take the middle exposure as their reference, and
-    /// the merge weighs each exposure against the first one it is given.
+    /// the merge chains each exposure's scale from the one before it.
     /// </summary>
     public void Sort()
     {
