@@ -1136,32 +1136,16 @@ EXPORT void SetBRIVAVIKData(BufferHDR* buffer, uint8_t* data, int block, int cor
 // ---------------------------------------------------------------------------------------------
 // The shared HDR image for the parent program
 
-EXPORT void* CreateHDRFile(const uint16_t* fileName, int width, int height)
+// Maps the HDR file of width x height pixels; created, it is made that size first.
+static HDRFile* MapHDRFile(const uint16_t* fileName, int width, int height, bool create)
 {
     HDRFile* file = new HDRFile();
+    size_t size = 8 + sizeof(PointHDR) * (size_t)width * height;
     file->Path = TempPath(Utf8(fileName));
-    file->Size = 8 + sizeof(PointHDR) * (size_t)width * height;
-    file->Created = 1;
-    file->Map = MapFile(file->Path, &file->Size, true);
-    if (!file->Map)
-    {
-        delete file;
-        return 0;
-    }
-    ((int*)file->Map)[0] = width;
-    ((int*)file->Map)[1] = height;
-    return file;
-}
-
-// The parent program's side: maps the file that a -slave made, which closing leaves in place.
-EXPORT void* OpenHDRFile(const uint16_t* fileName, int width, int height)
-{
-    HDRFile* file = new HDRFile();
-    file->Path = TempPath(Utf8(fileName));
-    file->Size = 0;
-    file->Created = 0;
-    file->Map = MapFile(file->Path, &file->Size, false);
-    if (!file->Map || file->Size < 8 + sizeof(PointHDR) * (size_t)width * height)
+    file->Size = size;
+    file->Created = create;
+    file->Map = MapFile(file->Path, &file->Size, create);
+    if (!file->Map || file->Size < size)
     {
         if (file->Map) munmap(file->Map, file->Size);
         delete file;
@@ -1169,6 +1153,18 @@ EXPORT void* OpenHDRFile(const uint16_t* fileName, int width, int height)
     }
     return file;
 }
+
+EXPORT void* CreateHDRFile(const uint16_t* fileName, int width, int height)
+{
+    HDRFile* file = MapHDRFile(fileName, width, height, true);
+    if (!file) return 0;
+    ((int*)file->Map)[0] = width;
+    ((int*)file->Map)[1] = height;
+    return file;
+}
+
+// The parent program's side: maps the file that a -slave made, which closing leaves in place.
+EXPORT void* OpenHDRFile(const uint16_t* fileName, int width, int height) { return MapHDRFile(fileName, width, height, false); }
 
 EXPORT void CopyHDRFile(void* source, void* destination)
 {
