@@ -16,10 +16,8 @@ namespace BRIVAVIK.Tests
             string plain = TestImages.Write(folder, "plain.jpg", 16, 16, (x, y) => Color.Gray, ImageFormat.Jpeg);
             string tagged = Path.Combine(folder, "tagged.jpg");
             File.Copy(plain, tagged);
-            using (var exiftool = Process.Start(new ProcessStartInfo("exiftool",
-                "-q -overwrite_original -Make=Maker -Model=\"Model 1\" -ExposureTime=1/250 -FNumber=4 -ISO=200 -FocalLength=50 " +
-                "-ExposureProgram#=3 -DateTimeOriginal=\"2020:01:02 03:04:05\" -GPSLatitude=52.52 -GPSLatitudeRef=N \"" + tagged + "\"") { UseShellExecute = false }))
-                exiftool.WaitForExit();
+            Tag(tagged, "-Make=Maker -Model=\"Model 1\" -ExposureTime=1/250 -FNumber=4 -ISO=200 -FocalLength=50 " +
+                "-ExposureProgram#=3 -DateTimeOriginal=\"2020:01:02 03:04:05\" -GPSLatitude=52.52 -GPSLatitudeRef=N");
 
             var exif = new Exif(tagged);
             Assert.Equal("Maker", exif.CameraMaker);
@@ -43,6 +41,44 @@ namespace BRIVAVIK.Tests
             Assert.Null(none.CameraMaker);
             Assert.Null(none.ISO);
             Assert.Null(none.ExposureTime.Value);
+            Directory.Delete(folder, true);
+        }
+
+        static void Tag(string file, string tags)
+        {
+            using (var exiftool = Process.Start(new ProcessStartInfo("exiftool", "-q -overwrite_original " + tags + " \"" + file + "\"") { UseShellExecute = false }))
+                exiftool.WaitForExit();
+        }
+
+        /// <summary>
+        /// The forms exiftool prints: exposure compensation as a fraction or a signed decimal, a
+        /// long exposure as a decimal, GPS values without their reference tags, apertures as
+        /// f-numbers, which the ApertureValue tags hold in APEX units.
+        /// </summary>
+        [Fact]
+        public void ExifReadsEveryFormThatExiftoolPrints()
+        {
+            string folder = TestImages.NewFolder();
+            string fraction = TestImages.Write(folder, "fraction.jpg", 16, 16, (x, y) => Color.Gray, ImageFormat.Jpeg);
+            string decimals = TestImages.Write(folder, "decimals.jpg", 16, 16, (x, y) => Color.Gray, ImageFormat.Jpeg);
+            Tag(fraction, "-ExposureCompensation=-2/3 -FNumber=5.6 -MaxApertureValue=2.8");
+            Tag(decimals, "-ExposureCompensation=-0.7 -ExposureTime=0.5 -GPSAltitude=123.4 -GPSLatitude=52.52 -GPSLongitude=13.4");
+
+            var exif = new Exif(fraction);
+            Assert.Equal(-2, (int)exif.ExposureBias.Value);
+            Assert.Equal(3, (int)(exif.ExposureBias.Value >> 32));
+            Assert.Equal("4.97", exif.ApertureValue.ToString());
+            Assert.Equal("2.97", exif.MaxApertureValue.ToString());
+
+            exif = new Exif(decimals);
+            Assert.Equal(-7, (int)exif.ExposureBias.Value);
+            Assert.Equal(10, (int)(exif.ExposureBias.Value >> 32));
+            Assert.Equal((10UL << 32) + 5, exif.ExposureTime.Value);
+            Assert.Equal((10UL << 32) + 1234, exif.GPSAltitude.Value);
+            Assert.Null(exif.GPSAltitudeRef.Value);
+            Assert.Equal(new ulong[] { (1UL << 32) + 52, (1UL << 32) + 31, (100UL << 32) + 1200 }, exif.GPSLatitude.Values);
+            Assert.Null(exif.GPSLatitudeRef);
+            Assert.Equal(new ulong[] { (1UL << 32) + 13, (1UL << 32) + 24, (100UL << 32) + 0 }, exif.GPSLongitude.Values);
             Directory.Delete(folder, true);
         }
     }

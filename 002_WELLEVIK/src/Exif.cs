@@ -52,8 +52,7 @@ namespace WELLEVIK
 
         /// <summary>
         /// Reads every tag through ExifToolWrapper and maps its text form to a field. A missing or
-        /// unparseable tag leaves the field null rather than throwing, except where the GPS blocks
-        /// index past a short split.
+        /// unparseable tag leaves the field null rather than throwing.
         /// </summary>
         public Exif(string file)
         {
@@ -68,14 +67,16 @@ namespace WELLEVIK
             tag = exif.Find("FNumber"); FNumber = new Rational(tag == null ? null : ((ExifTagItem)tag).value, 1);
             // Exposure time arrives as a fraction such as "1/250", so precision -1 selects the "/"
             // parser. That stores the denominator in the high 32 bits and the numerator in the low
-            // 32 bits.
+            // 32 bits. A long exposure arrives as a decimal such as "0.5" or "15".
             tag = exif.Find("ExposureTime"); ExposureTime = new Rational(tag == null ? null : ((ExifTagItem)tag).value);
             // A non-numeric ISO or one above 65535 is swallowed here, which leaves ISO null.
             tag = exif.Find("ISO"); if (tag != null) { try { ISO = ushort.Parse(((ExifTagItem)tag).value); } catch { } }
+            // Exposure compensation arrives as "0", "-1", "+1/3", "-2/3" or "-0.7".
             tag = exif.Find("ExposureCompensation"); ExposureBias = new SRational(tag == null ? null : ((ExifTagItem)tag).value, 1);
             tag = exif.Find("FocalLength"); FocalLength = new Rational(tag == null ? null : ((ExifTagItem)tag).value, 0);
-            tag = exif.Find("Aperture"); ApertureValue = new Rational(tag == null ? null : ((ExifTagItem)tag).value, 1);
-            tag = exif.Find("MaxApertureValue"); MaxApertureValue = new Rational(tag == null ? null : ((ExifTagItem)tag).value, 1);
+            // exiftool prints both apertures as f-numbers, while their tags hold APEX units.
+            tag = exif.Find("Aperture"); ApertureValue = new Rational(tag == null ? null : Apex(((ExifTagItem)tag).value), 2);
+            tag = exif.Find("MaxApertureValue"); MaxApertureValue = new Rational(tag == null ? null : Apex(((ExifTagItem)tag).value), 2);
 
             tag = exif.Find("MeteringMode"); MeteringMode = new MeteringModeType(tag == null ? null : ((ExifTagItem)tag).value);
             tag = exif.Find("Flash"); Flash = new FlashType(tag == null ? null : ((ExifTagItem)tag).value);
@@ -100,8 +101,8 @@ namespace WELLEVIK
             if (tag != null)
             {
                 // The two-slot array is a fallback only. If the split succeeds it is replaced by
-                // however many parts the split returned, so a value with no " m " separator yields
-                // one part and the [1] read below throws.
+                // however many parts the split returned, so a value with no " m " separator, such
+                // as "123.4 m" without its reference, yields one part and no reference.
                 string[] Altitude = new string[2];
                 try
                 {
@@ -113,7 +114,7 @@ namespace WELLEVIK
                 catch { }
                 // Precision 0 still parses decimals, so "123.4" is stored as 1234 over 10.
                 GPSAltitude = new Rational(Altitude[0], 0);
-                GPSAltitudeRef = new GPSAltitudeRefType(Altitude[1]);
+                GPSAltitudeRef = new GPSAltitudeRefType(Altitude.Length > 1 ? Altitude[1] : null);
             }
             tag = exif.Find("GPSLatitude");
             if (tag != null)
@@ -123,14 +124,14 @@ namespace WELLEVIK
                 {
                     // Turns a form like `52 deg 31' 12.34" N` into "52 31 12.34" and "N". The
                     // degree marker becomes a space, the minute mark is dropped, and the text is
-                    // split at the closing second mark followed by a space.
-                    Latitude = ((ExifTagItem)tag).value.Replace(" deg ", " ").Replace("'", "").Split(new string[] { "\" " }, StringSplitOptions.RemoveEmptyEntries);
+                    // split at the closing second mark, which a value without its reference ends with.
+                    Latitude = ((ExifTagItem)tag).value.Replace(" deg ", " ").Replace("'", "").Split(new string[] { "\" ", "\"" }, StringSplitOptions.RemoveEmptyEntries);
                 }
                 catch { }
                 // The degrees, minutes and seconds are split on spaces into three rationals, for
                 // example 52/1, 31/1 and 1234/100.
                 GPSLatitude = new Rational(Latitude[0], ' ');
-                GPSLatitudeRef = Latitude[1];
+                GPSLatitudeRef = Latitude.Length > 1 ? Latitude[1] : null;
             }
             tag = exif.Find("GPSLongitude");
             if (tag != null)
@@ -139,13 +140,24 @@ namespace WELLEVIK
                 try
                 {
                     // Uses the same parsing as latitude, so both tags must share one text layout.
-                    Longitude = ((ExifTagItem)tag).value.Replace(" deg ", " ").Replace("'", "").Split(new string[] { "\" " }, StringSplitOptions.RemoveEmptyEntries);
+                    Longitude = ((ExifTagItem)tag).value.Replace(" deg ", " ").Replace("'", "").Split(new string[] { "\" ", "\"" }, StringSplitOptions.RemoveEmptyEntries);
                 }
                 catch { }
                 GPSLongitude = new Rational(Longitude[0], ' ');
-                GPSLongitudeRef = Longitude[1];
+                GPSLongitudeRef = Longitude.Length > 1 ? Longitude[1] : null;
             }
             tag = null;
+        }
+
+        /// <summary>
+        /// The APEX value 2 log2(N) of the f-number N, as text with two decimals: "5.6" gives
+        /// "4.97". Text that is no number gives null.
+        /// </summary>
+        private static string Apex(string fNumber)
+        {
+            double value;
+            if (!double.TryParse(fNumber, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) return null;
+            return (2 * Math.Log(value, 2)).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -391,9 +403,9 @@ namespace WELLEVIK
 
             /// <summary>
             /// A value of -1 makes ToString print "n/d". Any other value prints a decimal with that
-            /// many digits.
+            /// many digits. Public, so that ToArray and FromArray keep it.
             /// </summary>
-            private int _Precision;
+            public int _Precision;
 
             public Rational(string value)
                 : this(value, -1)
@@ -440,11 +452,10 @@ namespace WELLEVIK
                 Values = null;
                 _Precision = precision;
                 if (String.IsNullOrEmpty(value)) return;
-                if (precision == -1)
+                // Input without a '/', such as "0.5", takes the decimal parser.
+                if (precision == -1 && value.IndexOf('/') >= 0)
                 {
                     string[] strs = value.Split('/');
-                    // Input without a '/' throws on strs[1], and that is caught, leaving Value
-                    // null.
                     try { Value = ((ulong.Parse(strs[1])) << 32) + ulong.Parse(strs[0]); }
                     catch { }
                 }
@@ -535,7 +546,10 @@ namespace WELLEVIK
         {
             public long? Value;
 
-            private int _Precision;
+            /// <summary>
+            /// As Rational's, public so that ToArray and FromArray keep it.
+            /// </summary>
+            public int _Precision;
 
             public SRational(string value)
                 : this(value, -1)
@@ -547,10 +561,13 @@ namespace WELLEVIK
                 Value = null;
                 _Precision = precision;
                 if (String.IsNullOrEmpty(value)) return;
-                if (precision == -1)
+                // A fraction such as "-2/3" takes the "/" parser whatever the precision.
+                if (precision == -1 || value.IndexOf('/') >= 0)
                 {
                     string[] strs = value.Split('/');
-                    try { Value = ((long.Parse(strs[1])) << 32) + long.Parse(strs[0]); }
+                    // The numerator's 32 bits alone go in the low half, so that a negative one
+                    // doesn't borrow from the denominator.
+                    try { Value = ((long.Parse(strs[1])) << 32) + (uint)long.Parse(strs[0]); }
                     catch { }
                 }
                 else
@@ -568,10 +585,9 @@ namespace WELLEVIK
                         {
                             decimals = 0;
                         }
-                        // Signed decimal input such as "-0.7" becomes -7 plus (10 << 32), and the
-                        // sign is carried through the addition. Casting the low half back to int
-                        // recovers -7 only while the magnitude fits in 32 bits.
-                        Value = long.Parse(value.Replace(".", "").Replace(",", "")) + ((long)(Math.Pow(10, decimals)) << 32);
+                        // Signed decimal input such as "-0.7" becomes the 32 bits of -7 plus
+                        // (10 << 32). Casting the low half back to int recovers -7.
+                        Value = (uint)long.Parse(value.Replace(".", "").Replace(",", "")) + ((long)(Math.Pow(10, decimals)) << 32);
                     }
                     catch { }
                 }
