@@ -116,6 +116,13 @@ namespace WELLEVIK
                     {
                         _Progress.Increase();
                         var image = loader.ReadBitmap();
+                        // An image that can't be decoded can't be aligned either, so it stops the
+                        // pass as a size mismatch does.
+                        if (image == null)
+                        {
+                            (*Status).Abort = 2;
+                            return null;
+                        }
                         // The first image sets the aligner's size, and every later image must
                         // match it.
                         if (*aligner == null)

@@ -197,8 +197,8 @@ namespace WELLEVIK
                     {
                         System.Drawing.GraphicsUnit unit = GraphicsUnit.Pixel;
                         // Locking as 24bpp gives the engine 3 bytes per pixel whatever format the
-                        // decoder produced.
-                        BitmapData data = bitmap.LockBits(Rectangle.Round(bitmap.GetBounds(ref unit)), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                        // decoder produced; ReadWrite converts the pixels in and back out.
+                        BitmapData data = bitmap.LockBits(Rectangle.Round(bitmap.GetBounds(ref unit)), ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
                         HDREngine.IncreaseSaturation((byte *)data.Scan0.ToPointer(), data.Width, bitmap.Height, data.Stride, System.Environment.ProcessorCount);
 
@@ -271,23 +271,23 @@ namespace WELLEVIK
             FileInfo fi = new FileInfo(name);
             string extension = fi.Extension.ToLower();
 
-            switch (extension)
-            {
-                case ".jpg":
-                case ".jpeg":
-                    decoder = new JpegBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    break;
-                case ".tif":
-                case ".tiff":
-                    decoder = new TiffBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    break;
-                case ".png":
-                    decoder = new PngBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-                    break;
-            }
-
             try
             {
+                switch (extension)
+                {
+                    case ".jpg":
+                    case ".jpeg":
+                        decoder = new JpegBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        break;
+                    case ".tif":
+                    case ".tiff":
+                        decoder = new TiffBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        break;
+                    case ".png":
+                        decoder = new PngBitmapDecoder(new Uri(name), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        break;
+                }
+
                 if (decoder != null && decoder.Frames[0].ColorContexts != null)
                     ColorProfile = decoder.Frames[0].ColorContexts[0];
                 else
@@ -584,6 +584,14 @@ namespace WELLEVIK
                 for (int i = 0; i < loader.Count; i++)
                 {
                     Bitmap temp = loader.ReadBitmap();
+                    // A file that can't be decoded keeps its place, at the dark end, for its own
+                    // load to report.
+                    if (temp == null)
+                    {
+                        values.Add(new KeyValuePair<float, string>(0, files[i]));
+                        progress.Increase();
+                        continue;
+                    }
                     if(ipTemp == null)
                         HDREngine.CreateAligner(&ipTemp, temp.Width, temp.Height, System.Environment.ProcessorCount);
 
@@ -599,7 +607,10 @@ namespace WELLEVIK
                     loader.Dispose(temp);
 
                     if (pStatus->Abort != 0)
+                    {
+                        HDREngine.DeleteAligner(&ipTemp);
                         return null;
+                    }
 
                     progress.Increase();
                 }
@@ -642,6 +653,9 @@ namespace WELLEVIK
                 {
                     foreach (Image image in _Images)
                     {
+                        // A look-ahead decode still running sets its bitmap when it ends.
+                        if (image.Thread != null)
+                            image.Thread.Join();
                         if (image.Bitmap != null)
                             image.Bitmap.Dispose();
                     }

@@ -20,12 +20,13 @@ namespace WELLEVIK
             {
                 processIndexdName = index == 0 ? processName : processName + "#" + index;
 
-                var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
-                if ((int)processId.NextValue() == pid)
+                using (var processId = new PerformanceCounter("Process", "ID Process", processIndexdName))
                 {
-                    return processIndexdName;
+                    if ((int)processId.NextValue() == pid)
+                    {
+                        return processIndexdName;
+                    }
                 }
-                processId.Dispose();
             }
 
             return processIndexdName;
@@ -36,8 +37,8 @@ namespace WELLEVIK
         /// </summary>
         private static Process FindPidFromIndexedProcessName(string indexedProcessName)
         {
-            var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
-            return Process.GetProcessById((int)parentId.NextValue());
+            using (var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName))
+                return Process.GetProcessById((int)parentId.NextValue());
         }
 
         public static Process Parent(this Process process)
