@@ -612,7 +612,7 @@ namespace WELLEVIK
             fixed (float* table1 = brightnessTable, table2 = microdetailsTable, table3 = saturationTable, table4 = hueTable,
                 table5 = lightsBrightnessTable, table6 = lightsMicrodetailsTable, table7 = lightsSaturationTable, table8 = lightsHueTable)
             {
-                ImageParameters imageParameters = Parameters.Current.ImageParameters;
+                ImageParameters imageParameters = parameters.ImageParameters;
 
                 imageParameters.BrightnessTable = table1;
                 imageParameters.MicrodetailsTable = table2;

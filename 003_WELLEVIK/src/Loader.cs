@@ -37,6 +37,7 @@ namespace WELLEVIK
         }
         catch { }
 
+        _Process.Dispose();
         _Process = null;
       }
     }

@@ -352,9 +352,9 @@ namespace WELLEVIK
                 List<string> names = new List<string>(_FileNames);
                 names.Sort();
                 fi = new FileInfo(names[names.Count - 1]);
-                // Drops the last four characters of the path and appends the frame count. For
-                // example, C:\p\IMG_3.JPG with 3 files gives C:\p\IMG_3-HDR(3).jpg.
-                _FileName = string.Format("{0}-HDR({1}).{2}", fi.FullName.Substring(0, fi.FullName.Length - 4), names.Count, !tiff ? "jpg" : "tif");
+                // Drops the extension of the path and appends the frame count. For example,
+                // C:\p\IMG_3.JPG with 3 files gives C:\p\IMG_3-HDR(3).jpg.
+                _FileName = string.Format("{0}-HDR({1}).{2}", fi.FullName.Substring(0, fi.FullName.Length - fi.Extension.Length), names.Count, !tiff ? "jpg" : "tif");
                 
                 if (Program._HDR != null)
                 {

@@ -116,6 +116,8 @@ namespace WELLEVIK
             align = false;
           }
 
+          if (_HDR != null)
+            _HDR.Dispose();
           _HDR = new HDRManager(files, scale, align, deghosting, panorama, rawColorSpace);
         
           if (!_HDR.GenerateHDR(progress))
@@ -129,6 +131,9 @@ namespace WELLEVIK
         }
         catch
         {
+          if (_HDR != null)
+            _HDR.Dispose();
+          _HDR = null;
           _StatusData.Status = OperationStatus.Error;
         }
       });

@@ -21,28 +21,32 @@ namespace WELLEVIK
             int TrimLength = (Directory.GetParent(inputFolderPath)).ToString().Length;
             TrimLength += 1; //remove '\'
             string outPath = outputPathAndFile;
-            FileStream fsOut = File.Create(outPath);
-            ICSharpCode.SharpZipLib.Zip.ZipOutputStream zipStream = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(fsOut);
-            if (password != null && password != String.Empty)
-                zipStream.Password = password;
-            zipStream.SetLevel(9); //0-9, 9 being the highest level of compression
-            foreach (string filePath in ar)
+            using (FileStream fsOut = File.Create(outPath))
+            using (ICSharpCode.SharpZipLib.Zip.ZipOutputStream zipStream = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(fsOut))
             {
-                ICSharpCode.SharpZipLib.Zip.ZipEntry ent = new ICSharpCode.SharpZipLib.Zip.ZipEntry(filePath.Remove(0, TrimLength));
-                zipStream.PutNextEntry(ent);
-                // Entries ending in "/" are empty-folder markers and get no data.
-                if (!filePath.EndsWith("/"))
+                if (password != null && password != String.Empty)
+                    zipStream.Password = password;
+                zipStream.SetLevel(9); //0-9, 9 being the highest level of compression
+                foreach (string filePath in ar)
                 {
-                    FileStream fs = File.OpenRead(filePath);
-                    // Each file is read into memory whole before it is written to the zip.
-                    byte[] buffer = new byte[fs.Length];
-                    fs.Read(buffer, 0, buffer.Length);
-                    fs.Close();
-                    zipStream.Write(buffer, 0, buffer.Length);
+                    ICSharpCode.SharpZipLib.Zip.ZipEntry ent = new ICSharpCode.SharpZipLib.Zip.ZipEntry(filePath.Remove(0, TrimLength));
+                    zipStream.PutNextEntry(ent);
+                    // Entries ending in "/" are empty-folder markers and get no data.
+                    if (!filePath.EndsWith("/"))
+                    {
+                        using (FileStream fs = File.OpenRead(filePath))
+                        {
+                            // Each file is read into memory whole before it is written to the zip.
+                            byte[] buffer = new byte[fs.Length];
+                            fs.Read(buffer, 0, buffer.Length);
+                            fs.Close();
+                            zipStream.Write(buffer, 0, buffer.Length);
+                        }
+                    }
                 }
+                zipStream.Finish();
+                zipStream.Close();
             }
-            zipStream.Finish();
-            zipStream.Close();
         }
 
         /// <summary>
@@ -84,57 +88,61 @@ namespace WELLEVIK
         /// <param name="deleteZipFile">if true delete zip file </param>
         public static void UnZipFiles(string zipPathAndFile, string outputFolder, string password, bool deleteZipFile)
         {
-            ICSharpCode.SharpZipLib.Zip.ZipInputStream s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(zipPathAndFile));
-            if (password != null && password != String.Empty)
-                s.Password = password;
-            ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry;
-            string tmpEntry = String.Empty;
-            // Every extracted path must resolve under this base folder.
-            string baseFullPath = Path.GetFullPath(outputFolder + "\\");
-            while ((theEntry = s.GetNextEntry()) != null)
+            using (ICSharpCode.SharpZipLib.Zip.ZipInputStream s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(File.OpenRead(zipPathAndFile)))
             {
-                string directoryName = outputFolder;
-                string fileName = Path.GetFileName(theEntry.Name);
-                // create directory 
-                if (directoryName != "")
+                if (password != null && password != String.Empty)
+                    s.Password = password;
+                ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry;
+                string tmpEntry = String.Empty;
+                // Every extracted path must resolve under this base folder.
+                string baseFullPath = Path.GetFullPath(outputFolder + "\\");
+                while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    Directory.CreateDirectory(directoryName);
-                }
-
-                // Directory entries and any entry whose name contains ".ini" are skipped.
-                if (fileName != String.Empty && theEntry.Name.IndexOf(".ini") < 0)
-
-                {
-                    string fullPath = directoryName + "\\" + theEntry.Name;
-                    // Removes a space that follows a separator before the path is resolved.
-                    fullPath = fullPath.Replace("\\ ", "\\");
-                    fullPath = Path.GetFullPath(fullPath);
-                    // Entries that resolve outside the output folder are skipped.
-                    if (!fullPath.StartsWith(baseFullPath, StringComparison.OrdinalIgnoreCase))
+                    string directoryName = outputFolder;
+                    string fileName = Path.GetFileName(theEntry.Name);
+                    // create directory 
+                    if (directoryName != "")
                     {
-                        continue;
+                        Directory.CreateDirectory(directoryName);
                     }
-                    string fullDirPath = Path.GetDirectoryName(fullPath);
-                    if (!Directory.Exists(fullDirPath)) Directory.CreateDirectory(fullDirPath);
-                    FileStream streamWriter = File.Create(fullPath);
-                    int size = 2048;
-                    byte[] data = new byte[2048];
-                    while (true)
+
+                    // Directory entries and any entry whose name contains ".ini" are skipped.
+                    if (fileName != String.Empty && theEntry.Name.IndexOf(".ini") < 0)
+
                     {
-                        size = s.Read(data, 0, data.Length);
-                        if (size > 0)
+                        string fullPath = directoryName + "\\" + theEntry.Name;
+                        // Removes a space that follows a separator before the path is resolved.
+                        fullPath = fullPath.Replace("\\ ", "\\");
+                        fullPath = Path.GetFullPath(fullPath);
+                        // Entries that resolve outside the output folder are skipped.
+                        if (!fullPath.StartsWith(baseFullPath, StringComparison.OrdinalIgnoreCase))
                         {
-                            streamWriter.Write(data, 0, size);
+                            continue;
                         }
-                        else
+                        string fullDirPath = Path.GetDirectoryName(fullPath);
+                        if (!Directory.Exists(fullDirPath)) Directory.CreateDirectory(fullDirPath);
+                        using (FileStream streamWriter = File.Create(fullPath))
                         {
-                            break;
+                            int size = 2048;
+                            byte[] data = new byte[2048];
+                            while (true)
+                            {
+                                size = s.Read(data, 0, data.Length);
+                                if (size > 0)
+                                {
+                                    streamWriter.Write(data, 0, size);
+                                }
+                                else
+                                {
+                                    break;
+                                }
+                            }
+                            streamWriter.Close();
                         }
                     }
-                    streamWriter.Close();
                 }
+                s.Close();
             }
-            s.Close();
             // The zip is deleted only after the whole archive has been read.
             if (deleteZipFile)
                 File.Delete(zipPathAndFile);
