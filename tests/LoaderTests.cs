@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -64,6 +65,26 @@ namespace BRIVAVIK.Tests
             {
                 loader.LoadImage();
                 Assert.Equal(OperationStatus.Error, loader.Status);
+            }
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// A parent that closes loader.exe's input sends nothing more, so loader.exe ends.
+        /// </summary>
+        [Fact]
+        public void LoaderExeEndsWhenItsInputCloses()
+        {
+            string folder = TestImages.NewFolder();
+            string file = TestImages.Write(folder, "a.png", 8, 8, (x, y) => Color.Gray, ImageFormat.Png);
+            var info = new ProcessStartInfo(Path.Combine(Program.Path, "loader.exe"), "\"" + file + "\" " + Process.GetCurrentProcess().Id)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var loader = Process.Start(info))
+            {
+                loader.StandardInput.Close();
+                bool ended = loader.WaitForExit(10000);
+                if (!ended) loader.Kill();
+                Assert.True(ended);
             }
             Directory.Delete(folder, true);
         }

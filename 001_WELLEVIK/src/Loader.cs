@@ -68,6 +68,8 @@ namespace WELLEVIK
                 }
                 catch
                 {
+                    // A closed or broken input brings no more commands, which ends the messenger.
+                    Status = OperationStatus.Fail;
                 }
             }
             if (default(T) != null)
@@ -104,7 +106,7 @@ namespace WELLEVIK
         #region Messenger
         public void Messenger()
         {
-            while (true)
+            while (Status == OperationStatus.Successfully)
             {
                 try
                 {
@@ -190,7 +192,7 @@ namespace WELLEVIK
             }
             else if (extension == ".png")
             {
-                return ImageType.RAW;
+                return ImageType.PNG;
             }
             else if (extension == ".exr")
             {
@@ -208,71 +210,82 @@ namespace WELLEVIK
             BitmapFrame frame = bd.Frames[0];
             int bytesLength = frame.PixelWidth * frame.PixelHeight * frame.Format.BitsPerPixel / 8;
             IntPtr buffer = Marshal.AllocHGlobal(bytesLength);
-            int stride = frame.PixelWidth * frame.Format.BitsPerPixel / 8;
-            frame.CopyPixels(Int32Rect.Empty, buffer, bytesLength, stride);
-            fixed (UnsafeImage* pImage = &_Image)
+            try
             {
-                if (frame.Format == PixelFormats.Bgr24)
+                int stride = frame.PixelWidth * frame.Format.BitsPerPixel / 8;
+                frame.CopyPixels(Int32Rect.Empty, buffer, bytesLength, stride);
+                fixed (UnsafeImage* pImage = &_Image)
                 {
-                    HDREngine.LoaderCreateImageBgr24(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                    if (ImageData.LoadImageType == ImageType.TIFF)
+                    if (frame.Format == PixelFormats.Bgr24)
                     {
-                        ImageData.LoadImageType = ImageType.TIFF8;
+                        HDREngine.LoaderCreateImageBgr24(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                        if (ImageData.LoadImageType == ImageType.TIFF)
+                        {
+                            ImageData.LoadImageType = ImageType.TIFF8;
+                        }
                     }
-                }
-                else if (frame.Format == PixelFormats.Bgr32 || frame.Format == PixelFormats.Bgra32)
-                {
-                    HDREngine.LoaderCreateImageBgr32(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                    if (ImageData.LoadImageType == ImageType.TIFF)
+                    else if (frame.Format == PixelFormats.Bgr32 || frame.Format == PixelFormats.Bgra32)
                     {
-                        ImageData.LoadImageType = ImageType.TIFF8;
+                        HDREngine.LoaderCreateImageBgr32(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                        if (ImageData.LoadImageType == ImageType.TIFF)
+                        {
+                            ImageData.LoadImageType = ImageType.TIFF8;
+                        }
                     }
-                }
-                else if (frame.Format == PixelFormats.Rgb24)
-                {
-                    HDREngine.LoaderCreateImageRgb24(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                    if (ImageData.LoadImageType == ImageType.TIFF)
+                    else if (frame.Format == PixelFormats.Rgb24)
                     {
-                        ImageData.LoadImageType = ImageType.TIFF8;
+                        HDREngine.LoaderCreateImageRgb24(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                        if (ImageData.LoadImageType == ImageType.TIFF)
+                        {
+                            ImageData.LoadImageType = ImageType.TIFF8;
+                        }
                     }
-                }
-                else if (frame.Format == PixelFormats.Rgb48)
-                {
-                    HDREngine.LoaderCreateImageRgb48(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                    if (ImageData.LoadImageType == ImageType.TIFF)
+                    else if (frame.Format == PixelFormats.Rgb48)
                     {
-                        ImageData.LoadImageType = ImageType.TIFF16;
+                        HDREngine.LoaderCreateImageRgb48(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                        if (ImageData.LoadImageType == ImageType.TIFF)
+                        {
+                            ImageData.LoadImageType = ImageType.TIFF16;
+                        }
                     }
-                }
-                else if (frame.Format == PixelFormats.Rgba64)
-                {
-                    HDREngine.LoaderCreateImageRgb64(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                    if (ImageData.LoadImageType == ImageType.TIFF)
+                    else if (frame.Format == PixelFormats.Rgba64)
                     {
-                        ImageData.LoadImageType = ImageType.TIFF16;
+                        HDREngine.LoaderCreateImageRgb64(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                        if (ImageData.LoadImageType == ImageType.TIFF)
+                        {
+                            ImageData.LoadImageType = ImageType.TIFF16;
+                        }
                     }
+                    else if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
+                    {
+                        HDREngine.LoaderCreateImageRgb128(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
+                    }
+                    else
+                    {
+                        // Any other format, such as Gray8, is read as another image.
+                        throw new NotSupportedException();
+                    }
+                    if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
+                    {
+                        ImageData.ImageType = ImageType.HDR;
+                    }
+                    else
+                    {
+                        ImageData.ImageType = ImageType.TIFF;
+                    }
+                    ImageData.Width = _Image.Width;
+                    ImageData.Height = _Image.Height;
+                    ImageData.ImagesCount = 1;
+                    ImageData.Average[0] = _Image.Average1;
+                    ImageData.Average[1] = 0;
+                    ImageData.ColorProfile = ICCProfile(bd);
                 }
-                else if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
-                {
-                    HDREngine.LoaderCreateImageRgb128(buffer, frame.PixelWidth, frame.PixelHeight, pImage);
-                }
-                if (frame.Format == PixelFormats.Rgb128Float || frame.Format == PixelFormats.Rgba128Float)
-                {
-                    ImageData.ImageType = ImageType.HDR;
-                }
-                else
-                {
-                    ImageData.ImageType = ImageType.TIFF;
-                }
-                ImageData.Width = _Image.Width;
-                ImageData.Height = _Image.Height;
-                ImageData.ImagesCount = 1;
-                ImageData.Average[0] = _Image.Average1;
-                ImageData.Average[1] = 0;
-                ImageData.ColorProfile = ICCProfile(bd);
+                ImageData.Exif = new Exif(FileName);
             }
-            ImageData.Exif = new Exif(FileName);
-            Marshal.FreeHGlobal(buffer);
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
         }
 
         private void _LoadJPEGImage()

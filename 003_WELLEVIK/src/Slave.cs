@@ -35,7 +35,8 @@ namespace WELLEVIK
       if (Status == OperationStatus.Success)
       {
         try { return (T)_Formatter.Deserialize(_Input); }
-        catch { }
+        // A closed or broken input brings no more commands, which ends the messenger.
+        catch { Status = OperationStatus.Error; }
       }
 
       return (default(T) != null) ? default(T) : new T();
@@ -43,7 +44,7 @@ namespace WELLEVIK
 
     public void Messenger()
     {
-      while (true)
+      while (Status == OperationStatus.Success)
       {
         try
         {
